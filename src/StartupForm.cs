@@ -68,7 +68,7 @@ namespace Quest.Toad
         /// Main entry point for the application.
         /// </summary>
         [STAThread]
-        public static int Main(string[] args)
+        public static int MainAppicationEntryPoint(string[] args)
         {
             // setup com security so we 
             // can access DDHelp.dll
@@ -175,7 +175,11 @@ namespace Quest.Toad
                     Global.GetString(typeof(StartupForm), "Toad Profiler"));
 
                 Process.Start(startInfo);
+                Application.ExitThread();
                 Application.Exit();
+                Environment.Exit(Global.ExitCode);
+
+                return Global.ExitCode;
             }
 
             if (Global.CommandLineArguments["batch"] == "true")
@@ -334,7 +338,7 @@ namespace Quest.Toad
 
                 Application.ExitThread();
                 Application.Exit();
-                Environment.Exit(0);
+                Environment.Exit(returnValue);
 
                 return returnValue;
             }
@@ -658,7 +662,7 @@ namespace Quest.Toad
 
                 // Files in subdirectories and outside the application directory always load. In
                 // the root, only the three named files do, compared case-insensitively.
-                if (sub.IndexOf('\\') >= 0)
+                if (sub.IndexOf(Path.DirectorySeparatorChar) >= 0)
                 {
                     return true;
                 }
