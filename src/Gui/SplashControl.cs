@@ -12,7 +12,7 @@ namespace Quest.Toad.Gui
         protected override void OnPaint(PaintEventArgs pe)
         {
             base.OnPaint(pe);
-            TextRenderer.DrawText(pe.Graphics, Global.ApplicationTitle + " " + Application.ProductVersion, Font,
+            TextRenderer.DrawText(pe.Graphics, Global.ApplicationTitle + " " + typeof(Global).Assembly.GetName().Version, Font,
                 ClientRectangle, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
     }
