@@ -175,10 +175,8 @@ namespace Quest.Toad
                     Global.GetString(typeof(StartupForm), "Toad Profiler"));
 
                 Process.Start(startInfo);
-                Application.ExitThread();
                 Application.Exit();
-                Environment.Exit(Global.ExitCode);
-
+                // Application.Exit does not end a process that has no message loop yet.
                 return Global.ExitCode;
             }
 

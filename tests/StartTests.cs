@@ -83,6 +83,7 @@ namespace Quest.Toad.Tests
             Process process = Harness.Start(toad, "-profile", "-datadir=" + data);
             Harness.Answer("Toad Profiler", "key Return");
             Assert.Equal(0, Harness.Exit(process));
+            Assert.False(File.Exists(Path.Combine(data, "ActionLog.txt")), "the parent started up too");
 
             string logFile = "LOG_FILENAME=" + Path.Combine(data, "ToadProfile.log");
             var children = Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(id => id.All(char.IsDigit))
