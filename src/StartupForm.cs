@@ -95,10 +95,9 @@ namespace Quest.Toad
             DevExpress.Utils.ToolTipController.DefaultController.ToolTipType = DevExpress.Utils.ToolTipType.Standard;
 
             // Rename the main thread.
-            Thread startUpThread = Thread.CurrentThread;
             // A thread's Name can be set only once, and a second assignment throws
             // InvalidOperationException. Nothing else may rename this thread.
-            startUpThread.Name = "Toad UI Thread";
+            Thread.CurrentThread.Name = "Toad UI Thread";
 
             // change the max number of threads.....
             // DO NOT MODIFY.

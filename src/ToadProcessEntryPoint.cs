@@ -28,10 +28,8 @@ namespace Quest.Toad
         [STAThread]
         public static int Main(string[] args)
         {
-            int ret;
             // The startup form's return value becomes the process exit code.
-            ret = StartupForm.MainAppicationEntryPoint(args);
-            return ret;
+            return StartupForm.MainAppicationEntryPoint(args);
         }
     }
 }
