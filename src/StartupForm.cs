@@ -101,16 +101,16 @@ namespace Quest.Toad
 
             // change the max number of threads.....
             // DO NOT MODIFY.
-            int numThreadsREAD;
-            int numIOOPS;
+            int maxWorkerThreads;
+            int maxCompletionPortThreads;
             // The pool's worker limit only ever goes down to 50, never up, and the I/O completion
             // limit is kept. SetMaxThreads returns false and changes nothing if 50 is below the
             // processor count or the current minimum. The result is not checked.
-            ThreadPool.GetMaxThreads(out numThreadsREAD, out numIOOPS);
-            if (numThreadsREAD > 50)
+            ThreadPool.GetMaxThreads(out maxWorkerThreads, out maxCompletionPortThreads);
+            if (maxWorkerThreads > 50)
             {
-                numThreadsREAD = 50;
-                ThreadPool.SetMaxThreads(numThreadsREAD, numIOOPS);
+                maxWorkerThreads = 50;
+                ThreadPool.SetMaxThreads(maxWorkerThreads, maxCompletionPortThreads);
             }
 
             // they actually changed it....
