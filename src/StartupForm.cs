@@ -68,7 +68,7 @@ namespace Quest.Toad
         /// Main entry point for the application.
         /// </summary>
         [STAThread]
-        public static int MainAppicationEntryPoint(string[] args)
+        public static int MainApplicationEntryPoint(string[] args)
         {
             // setup com security so we 
             // can access DDHelp.dll

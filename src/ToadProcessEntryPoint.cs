@@ -29,7 +29,7 @@ namespace Quest.Toad
         public static int Main(string[] args)
         {
             // The startup form's return value becomes the process exit code.
-            return StartupForm.MainAppicationEntryPoint(args);
+            return StartupForm.MainApplicationEntryPoint(args);
         }
     }
 }
